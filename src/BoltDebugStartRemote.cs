@@ -29,8 +29,8 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
     public GUIStyle LabelBoldSmall;
     public GUIStyle Button;
     /// <summary>
-    /// Seconds shown in the router countdown; UPnPWaitDone always returns true here, so the
-    /// countdown branch is never reached.
+    /// Seconds the host waits for automatic router configuration, counted down in the lobby before
+    /// "Start Game" shows.
     /// </summary>
     const int UPNP_WAIT_TIME = 5;
 
@@ -799,7 +799,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
 
     bool UPnPWaitDone()
     {
-        return true;
+        return upnpStartTime >= 0 && UPnPWaitTime() >= UPNP_WAIT_TIME;
     }
 
     float UPnPWaitTime()
