@@ -33,13 +33,17 @@ public abstract class Driver : IDisposable
             while (true)
             {
                 using var client = listener.AcceptTcpClient();
-                var stream = client.GetStream();
-                var buffer = new byte[4096];
-                var request = string.Empty;
-                while (!request.Contains("\r\n\r\n")) request += Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer));
-                var body = Encoding.UTF8.GetBytes(Reply);
-                stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n\r\n"));
-                stream.Write(body);
+                try
+                {
+                    var reader = new StreamReader(client.GetStream());
+                    while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                    var body = Encoding.UTF8.GetBytes(Reply);
+                    client.GetStream().Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n\r\n"));
+                    client.GetStream().Write(body);
+                }
+                catch (IOException)
+                {
+                }
             }
         }) { IsBackground = true }.Start();
     }

@@ -6,17 +6,17 @@ using Xunit;
 
 public class HostingTests : Driver
 {
-    string Host(string maxPlayers)
+    /// <summary>Hosts on the port typed in the join form.</summary>
+    string Host(string maxPlayers, string port = "27000")
     {
-        return Type("#1 Hoster", "Host game", "#1 My Game", maxPlayers, "Start");
+        return Type("Join game", "#2 " + port, "Back", "#1 Hoster", "Host game", "#1 My Game", maxPlayers, "Start");
     }
 
     [Fact]
     public void StartShowsTheLobbyAndTheCountdownThenTheLookedUpAddress()
     {
         Reply = "Your IP: 203.0.113.7<br>";
-        Type("Join game", "#2 bad", "Back");
-        Host("#2 4");
+        Host("#2 4", "bad");
         var lobbyScreen = Until("Players: 1 / 4");
         Assert.Contains("Lobby: My Game", lobbyScreen);
         Assert.Contains("Hoster (Host)", lobbyScreen);
