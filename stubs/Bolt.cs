@@ -209,6 +209,7 @@ public static class BoltNetwork
     internal static readonly List<BoltConnection> connections = new List<BoltConnection>();
     internal static readonly Dictionary<int, BoltEntity> remote = new Dictionary<int, BoltEntity>();
     static readonly Dictionary<string, Type> tokenClasses = new Dictionary<string, Type>();
+    static readonly byte[] buffer = new byte[65536];
     static readonly JsonSerializerOptions fields = new JsonSerializerOptions { IncludeFields = true };
     static bool server, canReceiveEntities;
     internal static bool connected;
@@ -324,7 +325,6 @@ public static class BoltNetwork
     /// <summary>Reads the socket, sends the server's states, and runs the state callbacks.</summary>
     internal static void Pump()
     {
-        var buffer = new byte[65536];
         while (socket != null && socket.Available > 0)
         {
             EndPoint from = new IPEndPoint(IPAddress.Any, 0);
