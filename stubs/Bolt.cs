@@ -153,11 +153,11 @@ public class BoltEntity : MonoBehaviour
 {
     internal State state;
     internal int id;
-    internal bool attached, fromPrefab;
+    internal bool fromPrefab;
     readonly BoltEntitySettingsModifier settings = new BoltEntitySettingsModifier();
 
     public bool isOwner { get; internal set; }
-    public bool IsAttached() => attached;
+    public bool IsAttached() => BoltNetwork.entities.Contains(this);
     public BoltEntitySettingsModifier ModifySettings() => settings;
     public bool StateIs<T>() => state is T;
     public T GetState<T>() => (T)(object)state;
@@ -175,25 +175,7 @@ public static class BoltLauncher
 
     public static void StartClient(UdpEndPoint endpoint) => BoltNetwork.Start(endpoint, false);
 
-    /// <summary>Detaches and destroys every entity and closes the socket.</summary>
-    public static void Shutdown()
-    {
-        if (!BoltNetwork.isRunning) return;
-        if (BoltNetwork.connected && BoltNetwork.isClient) BoltNetwork.Send(BoltNetwork.target, "leave");
-        foreach (var e in BoltNetwork.entities.ToArray())
-        {
-            BoltNetwork.Detach(e);
-            UnityEngine.Object.Destroy(e.gameObject);
-        }
-
-        BoltNetwork.socket.Close();
-        BoltNetwork.socket = null;
-        UnityEngine.Object.Destroy(BoltNetwork.pump);
-        BoltNetwork.connections.Clear();
-        BoltNetwork.remote.Clear();
-        BoltNetwork.connected = false;
-        BoltNetwork.token = null;
-    }
+    public static void Shutdown() => BoltNetwork.Stop();
 }
 
 /// <summary>
@@ -203,18 +185,18 @@ public static class BoltLauncher
 public static class BoltNetwork
 {
     const float ConnectTimeout = 5f, ConnectResend = 0.5f;
-    internal static Socket socket;
-    internal static GameObject pump;
+    static Socket socket;
+    static GameObject pump;
     internal static readonly List<BoltEntity> entities = new List<BoltEntity>();
-    internal static readonly List<BoltConnection> connections = new List<BoltConnection>();
-    internal static readonly Dictionary<int, BoltEntity> remote = new Dictionary<int, BoltEntity>();
+    static readonly List<BoltConnection> connections = new List<BoltConnection>();
+    static readonly Dictionary<int, BoltEntity> remote = new Dictionary<int, BoltEntity>();
     static readonly Dictionary<string, Type> tokenClasses = new Dictionary<string, Type>();
     static readonly byte[] buffer = new byte[65536];
     static readonly JsonSerializerOptions fields = new JsonSerializerOptions { IncludeFields = true };
     static bool server, canReceiveEntities;
-    internal static bool connected;
-    internal static UdpEndPoint target;
-    internal static IProtocolToken token;
+    static bool connected;
+    static UdpEndPoint target;
+    static IProtocolToken token;
     static float connectStart, lastSend;
     static int nextId;
 
@@ -245,6 +227,26 @@ public static class BoltNetwork
         }
     }
 
+    /// <summary>Detaches and destroys every entity and closes the socket.</summary>
+    internal static void Stop()
+    {
+        if (!isRunning) return;
+        if (connected && !server) Send(target, "leave");
+        foreach (var e in entities.ToArray())
+        {
+            Detach(e);
+            UnityEngine.Object.Destroy(e.gameObject);
+        }
+
+        socket.Close();
+        socket = null;
+        UnityEngine.Object.Destroy(pump);
+        connections.Clear();
+        remote.Clear();
+        connected = false;
+        token = null;
+    }
+
     public static void EnableUPnP() { }
     public static void OpenPortUPnP(ushort port) { }
     public static void DisableUPnP() { }
@@ -267,7 +269,6 @@ public static class BoltNetwork
             entity.isOwner = true;
         }
 
-        entity.attached = true;
         entities.Add(entity);
         Console.WriteLine("Attached entity " + gameObject.name);
         foreach (var b in gameObject.components.OfType<EntityBehaviour>()) b.Attached();
@@ -278,7 +279,6 @@ public static class BoltNetwork
     internal static void Detach(BoltEntity entity)
     {
         if (!entities.Remove(entity)) return;
-        entity.attached = false;
         foreach (var b in entity.gameObject.components.OfType<EntityBehaviour>()) b.Detached();
     }
 
@@ -315,7 +315,7 @@ public static class BoltNetwork
         Send(target, "connect\n" + token.GetType().FullName + "\n" + JsonSerializer.Serialize(token, token.GetType(), fields));
     }
 
-    internal static void Send(UdpEndPoint to, string message) => socket.SendTo(Encoding.UTF8.GetBytes(message), to.ToIP());
+    static void Send(UdpEndPoint to, string message) => socket.SendTo(Encoding.UTF8.GetBytes(message), to.ToIP());
 
     static void Raise(Action<GlobalEventListener> callback)
     {
