@@ -552,9 +552,19 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
         }
         else
         {
-            // A malformed address makes UdpEndPoint.Parse fail inside this coroutine, so no
-            // connect is attempted.
-            BoltNetwork.Connect(UdpKit.UdpEndPoint.Parse(address + ":" + GetServerPort()), new CoopConnectToken { PlayerName = GetName() });
+            // A malformed address makes UdpEndPoint.Parse fail, so no connect is attempted; it is
+            // logged and shut down like a failed connect.
+            try
+            {
+                BoltNetwork.Connect(UdpKit.UdpEndPoint.Parse(address + ":" + GetServerPort()), new CoopConnectToken { PlayerName = GetName() });
+            }
+            catch
+            {
+                WriteClientLog("Connection to {0}:{1} ... FAILED", address, GetServerPort());
+
+                mode = StartState.ClientConnectFailed;
+                BoltLauncher.Shutdown();
+            }
 
             PlayerSpawn.LoadSavedCharacter = TitleScreen.StartGameSetup.Type == TitleScreen.GameSetup.InitType.Continue;
         }

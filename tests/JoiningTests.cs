@@ -74,9 +74,9 @@ public class JoiningTests : Driver
         Assert.False(BoltNetwork.isRunning);
 
         Type("Back", "Join game", "#1 1.2.3", "Connect");
-        for (var i = 0; i < 20; i++) Frame(null);
+        Until("Connection to 1.2.3:27999 ... FAILED");
         Assert.DoesNotContain("Connecting to 1.2.3", seen.ToString());
-        Type("Back");
+        Assert.DoesNotContain("Initializing", Type(null, "Back", null));
         Assert.False(BoltNetwork.isRunning);
     }
 }
