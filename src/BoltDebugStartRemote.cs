@@ -626,7 +626,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
 
     bool ExpandButton(string label, GUIStyle style)
     {
-        return GUILayout.Button(label, style, GUILayout.ExpandHeight(true), GUILayout.ExpandHeight(true));
+        return GUILayout.Button(label, style, GUILayout.ExpandWidth(true), GUILayout.ExpandHeight(true));
     }
 
     /// <summary>
