@@ -48,6 +48,9 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
 
     bool boltStarting = false;
     bool serverStarted = false;
+    // LoadSave.OnGameStart is static and outlives this object, so only the first lobby of a run
+    // subscribes to it.
+    static bool gameStartSubscribed = false;
     StartState mode;
 
     // client
@@ -117,6 +120,9 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
 
         // Started early so BoltStartup can wait on it before starting Bolt.
         _rr = Resources.LoadAsync<Bolt.PrefabDatabase>("BoltPrefabDatabase");
+
+        if (gameStartSubscribed) return;
+        gameStartSubscribed = true;
 
         // Runs on every game start once subscribed; only the server delays animal spawning,
         // rebuilds the tree grid and attaches buildings.
