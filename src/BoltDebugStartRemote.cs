@@ -91,7 +91,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
 
     private ResourceRequest _rr;
 
-    private string name = "Unknown";
+    private string playerName = "Unknown";
 
     private string serverName = "The Forest Server";
 
@@ -113,7 +113,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
 
         address = PlayerPrefs.GetString("LastServerIp", "127.0.0.1");
         port = PlayerPrefs.GetString("LastServerPort", "27000");
-        name = PlayerPrefs.GetString("PlayerName", "Unknown");
+        playerName = PlayerPrefs.GetString("PlayerName", "Unknown");
         playerCount = PlayerPrefs.GetString("MaxPlayers", "4");
         serverName = PlayerPrefs.GetString("ServerName", "The Forest Server");
         allowHighPlayerCount = PlayerPrefs.GetString("HighPlayerCount", "NO");
@@ -336,7 +336,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
     {
         GUILayout.Label("Multiplayer", LabelBold);
 
-        name = EditTextField("Enter Your Name:", name, "PlayerName", newName =>
+        playerName = EditTextField("Enter Your Name:", playerName, "PlayerName", newName =>
         {
             // Names are cut to 16 characters; shorter input is kept as is.
             return newName.Length > 16 ? newName.Substring(0, 16) : newName;
@@ -658,7 +658,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
             }
         }
 
-        CoopUtils.AttachLocalPlayer(name);
+        CoopUtils.AttachLocalPlayer(playerName);
         
         BoltNetwork.UpdateSceneObjectsLookup();
         BoltNetwork.SetCanReceiveEntities(true);
@@ -981,12 +981,12 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
     string GetName()
     {
         // Empty names are sent as "Unknown" in the connect token and host label.
-        if (string.IsNullOrEmpty(name))
+        if (string.IsNullOrEmpty(playerName))
         {
             return "Unknown";
         }
 
-        return name;
+        return playerName;
     }
 
     Vector2 Log(Vector2 scroll, System.Action gui)
