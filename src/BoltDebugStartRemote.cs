@@ -89,7 +89,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
     private bool startedArrived = false;
     private bool positionArrived = false;
 
-    private ResourceRequest _rr;
+    private ResourceRequest prefabDatabaseRequest;
 
     private string playerName = "Unknown";
 
@@ -119,7 +119,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
         allowHighPlayerCount = PlayerPrefs.GetString("HighPlayerCount", "NO");
 
         // Started early so BoltStartup can wait on it before starting Bolt.
-        _rr = Resources.LoadAsync<Bolt.PrefabDatabase>("BoltPrefabDatabase");
+        prefabDatabaseRequest = Resources.LoadAsync<Bolt.PrefabDatabase>("BoltPrefabDatabase");
 
         if (gameStartSubscribed) return;
         gameStartSubscribed = true;
@@ -498,7 +498,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
         PlayerPrefs.Save();
 
         // Waits for the prefab database request started in Awake before Bolt is started.
-        yield return _rr;
+        yield return prefabDatabaseRequest;
 
         boltReady = false;
 
