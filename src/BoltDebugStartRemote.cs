@@ -213,7 +213,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
 
             if (BoltNetwork.isServer)
             {
-                ((IState)state).AddCallback("Started", () =>
+                state.AddCallback("Started", () =>
                 {
                     if (mapState == MapState.None)
                     {
@@ -223,7 +223,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
             }
             else
             {
-                ((IState)state).AddCallback("Started", () =>
+                state.AddCallback("Started", () =>
                 {
                     serverStarted = true;
 
@@ -232,7 +232,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
                     CheckClientStart();
                 });
 
-                ((IState)state).AddCallback("PlanePosition", () =>
+                state.AddCallback("PlanePosition", () =>
                 {
                     positionArrived = true;
 
