@@ -475,13 +475,13 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
                 else if (serverStarted)
                 {
                     GUILayout.Label(
-                        string.Format("Waiting for host to finish loading game ... "),
+                        "Waiting for host to finish loading game ... ",
                         LabelGood);
                 }
                 else
                 {
                     GUILayout.Label(
-                        string.Format("Waiting for host to start ... "),
+                        "Waiting for host to start ... ",
                         LabelNormal);
                 }
             }
@@ -876,7 +876,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
                     else
                     {
                         GUILayout.Label(
-                                    string.Format("Automatic configuration in progress ..."),
+                                    "Automatic configuration in progress ...",
                                     LabelNormal);
                     }
                 }
@@ -901,7 +901,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
                         else
                         {
                             GUILayout.Label(
-                                string.Format("Automatic configuration in progress ..."),
+                                "Automatic configuration in progress ...",
                                 LabelNormal);
                         }
                     }
@@ -910,7 +910,7 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
             else
             {
                 GUILayout.Label(
-                            string.Format("Initializing, please wait ..."),
+                            "Initializing, please wait ...",
                             LabelNormal);
             }
         }
@@ -926,13 +926,13 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
             UPnPSuccess(externalIP);
 
             GUILayout.Label(
-                string.Format("We were not able to automatically forward ports in your router. You need to manually go into your router and forward port 27000 to your computers LAN ip-address."),
+                "We were not able to automatically forward ports in your router. You need to manually go into your router and forward port 27000 to your computers LAN ip-address.",
                 LabelWarn);
         }
         else
         {
             GUILayout.Label(
-                string.Format("Could not resolve your public ip address, are you connected to the internet?"),
+                "Could not resolve your public ip address, are you connected to the internet?",
                 LabelWarn);
         }
     }
