@@ -548,8 +548,9 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
 
             if (TitleScreen.StartGameSetup.Type == TitleScreen.GameSetup.InitType.New)
             {
-                // New games pick one of ten plane positions, 0 to 9, sent to clients as a string.
-                s.PlanePosition = UnityEngine.Random.Range(0, 10).ToString();
+                // New games pick one of PlaneCrashSiteCount plane positions (0 to 9 by default),
+                // sent to clients as a string.
+                s.PlanePosition = UnityEngine.Random.Range(0, PlaneCrashSiteCount).ToString();
             }
 
             s.PlayerCount = 1;
