@@ -555,7 +555,6 @@ public class BoltDebugStartRemote : Bolt.GlobalEventListener
 
             s.PlayerCount = 1;
             s.PlayerNames[0] = GetName() + " (Host)";
-            s.MaxPlayers = BoltNetwork.maxConnections + 1;
         }
         else
         {
